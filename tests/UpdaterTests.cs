@@ -1,0 +1,42 @@
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    public class UpdaterTests
+    {
+        static int RunUpdater() => Data.Run("xvfb-run", "-a mono \"" + Data.Built("001_BackupUpdater", "BackupUpdater.exe") + "\"");
+
+        static void MakeVersion2(bool withWatchlist)
+        {
+            Data.Reset(false);
+            Data.Exec(Data.Settings, "CREATE TABLE mysettings (ID INTEGER PRIMARY KEY, hashversion TEXT); INSERT INTO mysettings VALUES (1, '2')");
+            Data.Exec(Data.Files, "CREATE TABLE files (fname TEXT, btime INTEGER DEFAULT (0), backedup INTEGER DEFAULT (0), size REAL, md5 TEXT); INSERT INTO files (fname, backedup) VALUES ('/a', 1)");
+            if (withWatchlist)
+                Data.Exec(Path.Combine(Data.Dir, "watchlist.db"), "CREATE TABLE watchedfiles (fname TEXT)");
+        }
+
+        [Fact]
+        public void UpgradesVersion2DatabasesToVersion5()
+        {
+            MakeVersion2(true);
+            Assert.Equal(0, RunUpdater());
+            Assert.Equal("5", Data.Query(Data.Settings, "SELECT hashversion FROM mysettings WHERE ID = 1"));
+            Assert.Equal("3", Data.Query(Data.Settings, "SELECT threads FROM mysettings WHERE ID = 1"));
+            Assert.Equal("2020-01-27 05:09:14", Data.Query(Data.Settings, "SELECT indexcompleted FROM mysettings WHERE ID = 1"));
+            Assert.Equal("0", Data.Query(Data.Settings, "SELECT count(*) FROM snapshots"));
+            Assert.Equal("0|0|0", Data.Query(Data.Files, "SELECT backedup || '|' || failures || '|' || warnuploaded FROM files"));
+            Assert.Contains("Check Complete.", Data.Log());
+        }
+
+        [Fact]
+        public void ChangesNothingWhenADatabaseIsMissing()
+        {
+            MakeVersion2(false);
+            Assert.Equal(0, RunUpdater());
+            Assert.Equal("2", Data.Query(Data.Settings, "SELECT hashversion FROM mysettings WHERE ID = 1"));
+            Assert.Equal("1", Data.Query(Data.Files, "SELECT backedup FROM files"));
+            Assert.Contains("Possible new installation", Data.Log());
+        }
+    }
+}
