@@ -57,7 +57,8 @@ namespace Tests
         {
             string text = "";
             foreach (string file in Directory.GetFiles(Dir, "log*.txt"))
-                text += File.ReadAllText(file);
+                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    text += reader.ReadToEnd();
             return text;
         }
 
@@ -66,9 +67,7 @@ namespace Tests
         /// <summary>Runs a command from / with MONO_IOMAP=all, as the README does, and gives its exit code.</summary>
         public static int Run(string command, string arguments, int seconds = 120)
         {
-            var info = new ProcessStartInfo(command, arguments) { WorkingDirectory = "/", UseShellExecute = false };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(info))
+            using (var process = Start(command, arguments))
             {
                 if (!process.WaitForExit(seconds * 1000))
                 {
@@ -77,6 +76,13 @@ namespace Tests
                 }
                 return process.ExitCode;
             }
+        }
+
+        public static Process Start(string command, string arguments)
+        {
+            var info = new ProcessStartInfo(command, arguments) { WorkingDirectory = "/", UseShellExecute = false };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
         }
 
         public static string Built(string folder, string file) => Path.Combine(Root, folder, "bin", "Debug", "net48", file);

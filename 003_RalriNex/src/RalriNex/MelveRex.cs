@@ -95,7 +95,7 @@ namespace RalriNex
                 AppSettings.registryvalue = readRegistryValue();
                 connection = new SQLiteConnection(AppSettings.dbconnectionstring());
                 connection.Open();
-                results = new SQLiteCommand("SELECT trialnumber FROM backupconfig", connection).ExecuteReader();
+                results = new SQLiteCommand("SELECT * FROM backupconfig", connection).ExecuteReader();
                 Log.Information("About to query sqlite11");
                 if (results.Read())
                 {
