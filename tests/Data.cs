@@ -28,18 +28,9 @@ namespace Tests
                 Exec(Settings, File.ReadAllText(Path.Combine(Root, "settings.sql")));
         }
 
-        public static void Exec(string db, string sql, params object[] values)
-        {
-            using (var connection = new SQLiteConnection("Data Source=" + db))
-            {
-                connection.Open();
-                var command = new SQLiteCommand(sql, connection);
-                for (int i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                command.ExecuteNonQuery();
-            }
-        }
+        public static void Exec(string db, string sql, params object[] values) => Query(db, sql, values);
 
+        /// <summary>Runs sql with values bound to @p0, @p1, ... and gives the first column of its first row.</summary>
         public static string Query(string db, string sql, params object[] values)
         {
             using (var connection = new SQLiteConnection("Data Source=" + db))
@@ -52,13 +43,21 @@ namespace Tests
             }
         }
 
+        /// <summary>A file that another program may be writing, "" when it is missing.</summary>
+        public static string Read(string file)
+        {
+            if (!File.Exists(file))
+                return "";
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         /// <summary>All of log.txt: Serilog's daily rolling puts the date into the file name.</summary>
         public static string Log()
         {
             string text = "";
             foreach (string file in Directory.GetFiles(Dir, "log*.txt"))
-                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                    text += reader.ReadToEnd();
+                text += Read(file);
             return text;
         }
 
@@ -78,10 +77,13 @@ namespace Tests
             }
         }
 
-        public static Process Start(string command, string arguments)
+        /// <summary>Starts a command from / with MONO_IOMAP=all and the NAME=value pairs of environment.</summary>
+        public static Process Start(string command, string arguments, params string[] environment)
         {
             var info = new ProcessStartInfo(command, arguments) { WorkingDirectory = "/", UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (string pair in environment)
+                info.EnvironmentVariables[pair.Substring(0, pair.IndexOf('='))] = pair.Substring(pair.IndexOf('=') + 1);
             return Process.Start(info);
         }
 

@@ -67,7 +67,7 @@ namespace mbk20_Schedular
         private static RegisteredWaitHandle _registeredWait;
         public WinService()
         {
-
+            InitializeComponent();
         }
 
         /// <summary>
