@@ -50,6 +50,15 @@ namespace Tests
         }
 
         [Fact]
+        public void WithoutSettingsTheIndexerLogsWhyAndEnds()
+        {
+            Data.Reset(false);
+            Assert.Equal(0, Data.Mono(RendaNia, "-hide"));
+            Assert.Contains("Error reading the included folders", Data.Log());
+            Assert.Contains("Indexing completed", Data.Log());
+        }
+
+        [Fact]
         public void PauseRequestWaitsAMinuteThenIsDeleted()
         {
             MakeFiles();

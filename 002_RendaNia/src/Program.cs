@@ -50,7 +50,7 @@ namespace RendaNia
                 {
                     File.Delete(ZalsaRixIndexKillFile);
                 }
-                catch { }
+                catch (Exception ex) { Log.Information("The kill file could not be removed: " + ex.Message); }
             }
 
             if (File.Exists(db) == false)
@@ -74,7 +74,7 @@ namespace RendaNia
                 x.Close();
                 try
                 {
-                    AddFileSecurity(db, @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+                    AddFileSecurity(db, @"BUILTIN\Administrators", FileSystemRights.FullControl, AccessControlType.Allow);
                 }
                 catch { }
             }
@@ -95,20 +95,26 @@ namespace RendaNia
         private static void loadIncludedirs()
         {
             myIncludeDirs.Clear();
-
-            SQLiteConnection myConnection = new SQLiteConnection(sqldatabase());
-            myConnection.Open();
-            SQLiteCommand myCommand = new SQLiteCommand("select * FROM includedir", myConnection);
-            SQLiteDataReader myReader = myCommand.ExecuteReader();
-
-            while (myReader.Read())
+            try
             {
+                using (SQLiteConnection myConnection = new SQLiteConnection(sqldatabase()))
+                {
+                    myConnection.Open();
+                    using (SQLiteCommand myCommand = new SQLiteCommand("select * FROM includedir", myConnection))
+                    using (SQLiteDataReader myReader = myCommand.ExecuteReader())
+                    {
+                        while (myReader.Read())
+                        {
 
-                myIncludeDirs.Add(myReader["includedir"].ToString());
+                            myIncludeDirs.Add(myReader["includedir"].ToString());
+                        }
+                        myReader.Close();
+                        myReader.Dispose();
+                    }
+                    myConnection.Close();
+                }
             }
-            myReader.Close();
-            myReader.Dispose();
-            myConnection.Close();
+            catch (Exception ex) { Log.Information("Error reading the included folders: " + ex.Message); }
 
         }
         private static void getIncludefiles()
@@ -117,26 +123,29 @@ namespace RendaNia
             includefiles.Clear();
             try
             {
-                SQLiteConnection myConnection = new SQLiteConnection(sqldatabase());
-                myConnection.Open();
-                SQLiteCommand myCommand = new SQLiteCommand("select * FROM includefile", myConnection);
-                SQLiteDataReader myReader = myCommand.ExecuteReader();
-
-                while (myReader.Read())
+                using (SQLiteConnection myConnection = new SQLiteConnection(sqldatabase()))
                 {
-                    try
+                    myConnection.Open();
+                    using (SQLiteCommand myCommand = new SQLiteCommand("select * FROM includefile", myConnection))
+                    using (SQLiteDataReader myReader = myCommand.ExecuteReader())
                     {
-                        includefiles.Add(myReader["includefile"].ToString());
+                        while (myReader.Read())
+                        {
+                            try
+                            {
+                                includefiles.Add(myReader["includefile"].ToString());
+                            }
+                            catch { };
+
+                        }
+                        myReader.Close();
+                        myReader.Dispose();
                     }
-                    catch { };
-                    
+                    myConnection.Close();
                 }
-                myReader.Close();
-                myReader.Dispose();
-                myConnection.Close();
 
             }
-            catch { };
+            catch (Exception ex) { Log.Information("Error reading the included files: " + ex.Message); };
 
 
         }
