@@ -54,8 +54,9 @@ namespace mbackupschworker20
                 {
                     File.Delete(mbackupschworker20KillFile);
                 }
-                catch 
-                {                 
+                catch (Exception ex)
+                {
+                    Serilog.Log.Information("The kill file could not be removed: " + ex.Message);
                 }
             }
 
@@ -73,10 +74,10 @@ namespace mbackupschworker20
                 }
                 conn.Close();
 
-                // The Everyone account needs full access to this db file so that we can write to it from the mavsch worker.
+                // The Administrators need full access to this db file; the service and the workers it starts run as LocalSystem.
                 try
                 {
-                    AddFileSecurity(db, "Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+                    AddFileSecurity(db, @"BUILTIN\Administrators", FileSystemRights.FullControl, AccessControlType.Allow);
                 }
                 catch{ }                
             }                        
