@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -26,11 +28,11 @@ namespace Tests
             Assert.True(condition());
         }
 
-        static void RunService(Func<bool> firstPassDone, Action whileRunning = null)
+        static void RunService(Func<bool> firstPassDone, Action whileRunning = null, params string[] environment)
         {
             File.Delete(Lock);
             string arguments = "\"" + Dir + "/mono-service.exe\" -l:" + Lock + " -d:\"" + Dir + "\" \"" + Dir + "/mbk20Schedular.exe\"";
-            using (var service = Data.Start("mono", arguments, "HOME=" + Dir, "MONO_PATH=" + Path.Combine(Dir, "workers")))
+            using (var service = Data.Start("mono", arguments, new[] { "HOME=" + Dir, "MONO_PATH=" + Path.Combine(Dir, "workers") }.Concat(environment).ToArray()))
             {
                 try
                 {
@@ -112,13 +114,24 @@ namespace Tests
             Assert.Equal(dir, Data.Query(Data.Settings, "SELECT includedir FROM includedir"));
         }
 
-        [Fact]
-        public void StartsTheWorkerOnItsDailySchedule()
+        /// <summary>
+        /// The service runs in a zone whose clock stands at about 15:00, so the schedule is an
+        /// afternoon one, once in a culture that has AM/PM designators and once in one that has none.
+        /// </summary>
+        [Theory]
+        [InlineData("en_US.UTF-8")]
+        [InlineData("xh_ZA.UTF-8")]
+        public void StartsTheWorkerOnItsDailySchedule(string language)
         {
+            int offset = 15 - DateTime.UtcNow.Hour;
+            if (offset > 14)
+                offset -= 24;
+            DateTime clock = DateTime.UtcNow.AddHours(offset);
             Data.Reset();
             Data.Exec(Data.Settings, "INSERT INTO backupconfig (trialnumber, lastknowmelverex) VALUES ('1', '5')");
-            Data.Exec(Data.Settings, "UPDATE mysettings SET scheduletype = 'auto', task_interval = 'daily', task_dateandtime = @p0", DateTime.Now.AddMinutes(-2).ToString("yyyy-MM-dd HH:mm:ss"));
-            RunService(() => Setting("task_lastrun").Length > 2);
+            Data.Exec(Data.Settings, "UPDATE mysettings SET scheduletype = 'auto', task_interval = 'daily', task_dateandtime = @p0", clock.AddMinutes(-2).ToString("yyyy-MM-dd HH:mm:ss"));
+            RunService(() => Setting("task_lastrun").Length > 2, null, "LANG=" + language, "TZ=Etc/GMT" + (offset > 0 ? "-" : "+") + Math.Abs(offset));
+            Assert.True(Math.Abs((DateTime.Parse(Setting("task_lastrun"), CultureInfo.InvariantCulture) - clock).TotalMinutes) < 10, Setting("task_lastrun"));
             WaitFor(() => Data.Query(Data.Settings, "SELECT igoterror FROM backupconfig") == "1", 60);
             Assert.Contains("Worker Launched", Data.Log());
         }

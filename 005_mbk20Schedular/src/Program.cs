@@ -37,15 +37,18 @@ namespace mbk20_Schedular
             string value = "";
             try
             {
-                SQLiteConnection sqliteconn = new SQLiteConnection(WinService.sqldatabase());
-                sqliteconn.Open();
-                SQLiteDataReader sqldr = new SQLiteCommand("select * FROM mysettings", sqliteconn).ExecuteReader();
-                if (sqldr.Read())
+                using (SQLiteConnection sqliteconn = new SQLiteConnection(WinService.sqldatabase()))
                 {
-                    value = sqldr[column].ToString();
+                    sqliteconn.Open();
+                    using (SQLiteCommand sqlcmd = new SQLiteCommand("select * FROM mysettings", sqliteconn))
+                    using (SQLiteDataReader sqldr = sqlcmd.ExecuteReader())
+                    {
+                        if (sqldr.Read())
+                        {
+                            value = sqldr[column].ToString();
+                        }
+                    }
                 }
-                sqldr.Close();
-                sqliteconn.Close();
             }
             catch (Exception ex)
             {
@@ -61,11 +64,18 @@ namespace mbk20_Schedular
         {
             try
             {
-                SQLiteConnection sqliteconn = new SQLiteConnection(WinService.sqldatabase());
-                sqliteconn.Open();
-                new SQLiteCommand("DELETE FROM includedir WHERE includedir IS NULL OR trim(includedir) = ''", sqliteconn).ExecuteNonQuery();
-                new SQLiteCommand("UPDATE includedir SET includedir = substr(includedir, 1, length(includedir) - 1) WHERE length(includedir) > 3 AND (includedir LIKE '%/' OR includedir LIKE '%\\')", sqliteconn).ExecuteNonQuery();
-                sqliteconn.Close();
+                using (SQLiteConnection sqliteconn = new SQLiteConnection(WinService.sqldatabase()))
+                {
+                    sqliteconn.Open();
+                    using (SQLiteCommand sqlcmd = new SQLiteCommand("DELETE FROM includedir WHERE includedir IS NULL OR trim(includedir) = ''", sqliteconn))
+                    {
+                        sqlcmd.ExecuteNonQuery();
+                    }
+                    using (SQLiteCommand sqlcmd = new SQLiteCommand("UPDATE includedir SET includedir = substr(includedir, 1, length(includedir) - 1) WHERE length(includedir) > 3 AND (includedir LIKE '%/' OR includedir LIKE '%\\')", sqliteconn))
+                    {
+                        sqlcmd.ExecuteNonQuery();
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -93,15 +103,18 @@ namespace mbk20_Schedular
             List<string> values = new List<string>();
             try
             {
-                SQLiteConnection sqliteconn = new SQLiteConnection(WinService.sqldatabase());
-                sqliteconn.Open();
-                SQLiteDataReader sqldr = new SQLiteCommand("select * FROM " + table, sqliteconn).ExecuteReader();
-                while (sqldr.Read())
+                using (SQLiteConnection sqliteconn = new SQLiteConnection(WinService.sqldatabase()))
                 {
-                    values.Add(sqldr[table].ToString());
+                    sqliteconn.Open();
+                    using (SQLiteCommand sqlcmd = new SQLiteCommand("select * FROM " + table, sqliteconn))
+                    using (SQLiteDataReader sqldr = sqlcmd.ExecuteReader())
+                    {
+                        while (sqldr.Read())
+                        {
+                            values.Add(sqldr[table].ToString());
+                        }
+                    }
                 }
-                sqldr.Close();
-                sqliteconn.Close();
             }
             catch (Exception ex)
             {
@@ -160,12 +173,13 @@ namespace mbk20_Schedular
         {
             try
             {
-                SQLiteConnection sqliteconn = new SQLiteConnection("Data Source=" + filesDataBase + ";busy_timeout = 60000;");
-                sqliteconn.Open();
-                SQLiteCommand cmd = new SQLiteCommand(sql, sqliteconn);
-                cmd.Parameters.AddWithValue("@fname", fname);
-                cmd.ExecuteNonQuery();
-                sqliteconn.Close();
+                using (SQLiteConnection sqliteconn = new SQLiteConnection("Data Source=" + filesDataBase + ";busy_timeout = 60000;"))
+                using (SQLiteCommand cmd = new SQLiteCommand(sql, sqliteconn))
+                {
+                    sqliteconn.Open();
+                    cmd.Parameters.AddWithValue("@fname", fname);
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception ex)
             {

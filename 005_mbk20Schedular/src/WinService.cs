@@ -215,6 +215,9 @@ namespace mbk20_Schedular
 
                         if (datcompareWatchers != lastwatchupdated)
                         {
+                            // Passes can overlap while a restart request holds one, so only one
+                            // at a time rebuilds the watchers.
+                            lock (_watchers)
                             try
                             {
                                 logThis("called to update watch list");
@@ -227,18 +230,23 @@ namespace mbk20_Schedular
                                 // entries from the outer pipes fail Directory.Exists and are
                                 // skipped.
                                 var keep = "|";
-                                SQLiteConnection sqliteconn = new SQLiteConnection(sqldatabase());
-                                sqliteconn.Open();
-                                SQLiteDataReader sqldr = (new SQLiteCommand("select * FROM includedir", sqliteconn)).ExecuteReader();
-                                while (sqldr.Read())
+                                using (SQLiteConnection sqliteconn = new SQLiteConnection(sqldatabase()))
                                 {
-                                    keep = keep + sqldr["includedir"].ToString() + "|";
-                                    Program.myincludeDirs.Add(sqldr["includedir"].ToString());
-                                }
-                                sqldr.Close();
-                                if (sqldr != null) { sqldr.Dispose(); }
+                                    sqliteconn.Open();
+                                    using (SQLiteCommand sqlcmd = new SQLiteCommand("select * FROM includedir", sqliteconn))
+                                    using (SQLiteDataReader sqldr = sqlcmd.ExecuteReader())
+                                    {
+                                        while (sqldr.Read())
+                                        {
+                                            keep = keep + sqldr["includedir"].ToString() + "|";
+                                            Program.myincludeDirs.Add(sqldr["includedir"].ToString());
+                                        }
+                                        sqldr.Close();
+                                        if (sqldr != null) { sqldr.Dispose(); }
+                                    }
 
-                                sqliteconn.Close();
+                                    sqliteconn.Close();
+                                }
 
 
                                 // Old watchers are removed by the previous list, so this must run
@@ -323,37 +331,40 @@ namespace mbk20_Schedular
                         {
                             try
                             {
-                                SQLiteConnection sqliteconn = new SQLiteConnection(sqldatabase());
-                                sqliteconn.Open();
-                                SQLiteDataReader sqldrs = (new SQLiteCommand("select * FROM mysettings", sqliteconn)).ExecuteReader();
                                 var Task_dateandtime = "";
                                 var task_interval = "";
                                 var task_twicedaily = "";
                                 var task_daysofweek = "";
                                 var task_lastrun = "";
                                 var scheduletype = "";
-
-
-                                // Only the first row of mysettings is used. With no row the fields
-                                // stay empty, the date parse below throws into the catch, and
-                                // nothing is scheduled.
-                                if (sqldrs.Read())
+                                using (SQLiteConnection sqliteconn = new SQLiteConnection(sqldatabase()))
                                 {
-                                    Task_dateandtime = sqldrs["task_dateandtime"].ToString();
-                                    task_interval = sqldrs["task_interval"].ToString();
-                                    task_twicedaily = sqldrs["task_twicedaily"].ToString();
-                                    task_daysofweek = sqldrs["task_daysofweek"].ToString();
-                                    task_lastrun = sqldrs["task_lastrun"].ToString();
-                                    scheduletype = sqldrs["scheduletype"].ToString();
-                                }
-                                sqldrs.Close();
+                                    sqliteconn.Open();
+                                    using (SQLiteCommand sqlcmd = new SQLiteCommand("select * FROM mysettings", sqliteconn))
+                                    using (SQLiteDataReader sqldrs = sqlcmd.ExecuteReader())
+                                    {
+                                        // Only the first row of mysettings is used. With no row the fields
+                                        // stay empty, the date parse below throws into the catch, and
+                                        // nothing is scheduled.
+                                        if (sqldrs.Read())
+                                        {
+                                            Task_dateandtime = sqldrs["task_dateandtime"].ToString();
+                                            task_interval = sqldrs["task_interval"].ToString();
+                                            task_twicedaily = sqldrs["task_twicedaily"].ToString();
+                                            task_daysofweek = sqldrs["task_daysofweek"].ToString();
+                                            task_lastrun = sqldrs["task_lastrun"].ToString();
+                                            scheduletype = sqldrs["scheduletype"].ToString();
+                                        }
+                                        sqldrs.Close();
+                                    }
 
-                                sqliteconn.Close();
+                                    sqliteconn.Close();
+                                }
 
                                 // Today's date with the stored time of day. For example, a stored
-                                // 14:30 gives today at 02:30:00 PM. Formatting and parsing both
-                                // use the current culture.
-                                var datecomp = System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss tt");
+                                // 14:30 gives today at 14:30:00. The time is written in 24-hour
+                                // form, since a culture may have no AM/PM designators.
+                                var datecomp = System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("HH:mm:ss");
 
 
 
@@ -371,11 +382,12 @@ namespace mbk20_Schedular
                                             {
                                                 if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                 {
-                                                    // Records the scheduled slot with the current AM/PM,
+                                                    // Records the scheduled slot with the current AM/PM
+                                                    // (the invariant one, which every culture parses),
                                                     // not the actual start time. Once it is set, later
                                                     // ticks take the branch below, whose 10-minute check
                                                     // stops a second start in the same window.
-                                                    updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt"));
+                                                    updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                     runWorker();
                                                 }
 
@@ -396,7 +408,7 @@ namespace mbk20_Schedular
                                                     { 
                                                         if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                         {
-                                                            updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt"));
+                                                            updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                             runWorker();
                                                             // Only one start per tick, even if a day is listed
                                                             // twice.
@@ -424,7 +436,7 @@ namespace mbk20_Schedular
                                                     // 08:00:00 PM, so the next start is due at 08:00 AM.
                                                     if ((System.DateTime.Now - Convert.ToDateTime(task_lastrun)).TotalHours >= 12)
                                                     {
-                                                        updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt"));
+                                                        updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                         runWorker();
                                                     }
                                                 }
@@ -434,7 +446,7 @@ namespace mbk20_Schedular
                                                     {
                                                         if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                         {
-                                                            updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt"));
+                                                            updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                             runWorker();
                                                         }
                                                     }
@@ -452,7 +464,7 @@ namespace mbk20_Schedular
                                                             if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                             {
 
-                                                                updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt"));
+                                                                updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                                 runWorker();
                                                                 break;
                                                             }
@@ -648,13 +660,15 @@ namespace mbk20_Schedular
 
             try
             {
-                SQLiteConnection sqliteconn = new SQLiteConnection(sqldatabase());
-                sqliteconn.Open();
-                SQLiteCommand updatecmd = new SQLiteCommand("update mysettings SET task_lastrun=@lastrun", sqliteconn);
-                updatecmd.Parameters.AddWithValue("@lastrun", txt);
-                updatecmd.ExecuteNonQuery();
+                using (SQLiteConnection sqliteconn = new SQLiteConnection(sqldatabase()))
+                using (SQLiteCommand updatecmd = new SQLiteCommand("update mysettings SET task_lastrun=@lastrun", sqliteconn))
+                {
+                    sqliteconn.Open();
+                    updatecmd.Parameters.AddWithValue("@lastrun", txt);
+                    updatecmd.ExecuteNonQuery();
 
-                sqliteconn.Close();
+                    sqliteconn.Close();
+                }
 
 
             }
