@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using System.IO;
 using Xunit;
 
@@ -27,6 +28,24 @@ namespace Tests
             Assert.Equal("0", Data.Query(Data.Settings, "SELECT count(*) FROM snapshots"));
             Assert.Equal("0|0|0", Data.Query(Data.Files, "SELECT backedup || '|' || failures || '|' || warnuploaded FROM files"));
             Assert.Contains("Check Complete.", Data.Log());
+        }
+
+        [Fact]
+        public void KeepsTheVersionWhileFilesDbIsLockedAndUpgradesOnTheNextRun()
+        {
+            MakeDatabases("2", true);
+            using (var connection = new SQLiteConnection("Data Source=" + Data.Files))
+            using (var command = new SQLiteCommand("BEGIN EXCLUSIVE", connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+                Assert.Equal(0, RunUpdater());
+            }
+            Assert.Equal("2", Data.Query(Data.Settings, "SELECT hashversion FROM mysettings WHERE ID = 1"));
+            Assert.Contains("Error while executing query for files db", Data.Log());
+            Assert.Equal(0, RunUpdater());
+            Assert.Equal("5", Data.Query(Data.Settings, "SELECT hashversion FROM mysettings WHERE ID = 1"));
+            Assert.Equal("0|0|0", Data.Query(Data.Files, "SELECT backedup || '|' || failures || '|' || warnuploaded FROM files"));
         }
 
         [Fact]

@@ -20,6 +20,10 @@ namespace Backup_Updater
         private static string SettingsDB = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "settings.db";
         private static string FilesDB = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "files.db";
         private static string WatchlistDB = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "watchlist.db";
+        /// <summary>
+        /// Set when a table update fails; the steps then leave the version as it is.
+        /// </summary>
+        private bool updatefailed = false;
         public Form1()
         {
             InitializeComponent();
@@ -89,9 +93,10 @@ namespace Backup_Updater
                             Serilog.Log.Information("Database version is atleast 2");
                             textBox1.Text = textBox1.Text + "Performing table updates. Please wait..." + Environment.NewLine;
                             textBox1.Text = textBox1.Text + "DO NOT close this window. This process can take up to 3 minutes" + Environment.NewLine;
-                            // The helpers swallow SQL errors and their results are not checked. If
-                            // a column already exists from an interrupted earlier run, the ALTER
-                            // just fails quietly and the step still reaches its version update.
+                            // A failing statement is logged and keeps the version as it is, so
+                            // the step is repeated on the next start. If a column already exists
+                            // from an interrupted earlier run, the ALTER just fails quietly and
+                            // the step still reaches its version update.
                             await doDBSqlFilesDBAsync("ALTER TABLE files ADD failures INTEGER DEFAULT (0)");
                             await doDBSqlFilesDBAsync("ALTER TABLE files ADD deletefile INTEGER DEFAULT (0)");
                             await doDBSqlFilesDBAsync("ALTER TABLE files ADD deleteposted INTEGER DEFAULT (0)");
@@ -106,7 +111,7 @@ namespace Backup_Updater
                             await doDBSqlSettingsDBAsync("UPDATE mysettings SET isrunningdatetime = '2020-01-27 05:09:14', indexcompleted = '2020-01-27 05:09:14', indexrunningdt ='2020-01-27 05:09:14'");
                             // Each step writes its version number last, so a step that is cut
                             // short is repeated on the next start.
-                            await doDBSqlSettingsDBAsync("UPDATE mysettings SET hashversion = '3'");
+                            if (!updatefailed) await doDBSqlSettingsDBAsync("UPDATE mysettings SET hashversion = '3'");
                         }
 
                         //Update to hashversion 4
@@ -117,7 +122,7 @@ namespace Backup_Updater
                             textBox1.Text = textBox1.Text + "DO NOT close this window. This process can take up to 3 minutes" + Environment.NewLine;
                             await doDBSqlFilesDBAsync("ALTER TABLE files ADD warnuploaded INTEGER DEFAULT (0)");
                             await doDBSqlFilesDBAsync("ALTER TABLE files ADD errortext TEXT");
-                            await doDBSqlSettingsDBAsync("UPDATE mysettings SET hashversion = '4'");
+                            if (!updatefailed) await doDBSqlSettingsDBAsync("UPDATE mysettings SET hashversion = '4'");
                         }
 
                         //Update to hashversion 5
@@ -131,7 +136,7 @@ namespace Backup_Updater
                             await doDBSqlSettingsDBAsync("ALTER TABLE mysettings ADD locallocation TEXT");
                             await doDBSqlSettingsDBAsync("ALTER TABLE mysettings ADD locallocationnetuser TEXT");
                             await doDBSqlSettingsDBAsync("ALTER TABLE mysettings ADD locallocationnetpassword TEXT");
-                            await doDBSqlSettingsDBAsync("UPDATE mysettings SET hashversion = '5'");
+                            if (!updatefailed) await doDBSqlSettingsDBAsync("UPDATE mysettings SET hashversion = '5'");
                             // The version 5 step is the last one, so the loop ends here.
                             break;
                         }
@@ -154,7 +159,8 @@ namespace Backup_Updater
 
         /// <summary>
         /// Each statement opens its own connection to settings.db. Returns false if the file is
-        /// missing or the statement fails; errors inside the task are not logged.
+        /// missing or the statement fails; a failure inside the task is logged and sets
+        /// updatefailed, unless the column to add exists already.
         /// </summary>
         private async Task<bool> doDBSqlSettingsDBAsync(string sql)
         {
@@ -167,16 +173,23 @@ namespace Backup_Updater
                     {
                         try
                         {
-
-                            var newconnection = new SQLiteConnection("Data Source=" + SettingsDB);
-                            newconnection.Open();
-                            SQLiteCommand cmd = new SQLiteCommand(sql, newconnection);
-                            cmd.ExecuteNonQuery();
-                            newconnection.Close();
-                            executionresult = true;
+                            using (var newconnection = new SQLiteConnection("Data Source=" + SettingsDB))
+                            using (SQLiteCommand cmd = new SQLiteCommand(sql, newconnection))
+                            {
+                                newconnection.Open();
+                                cmd.ExecuteNonQuery();
+                                newconnection.Close();
+                                executionresult = true;
+                            }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            // A column that an interrupted earlier run added already is no failure.
+                            if (!ex.Message.Contains("duplicate column name"))
+                            {
+                                updatefailed = true;
+                                Serilog.Log.Information("Error while executing query for settings db. Error: {0}", ex.Message);
+                            }
                         }
                     });
                     return executionresult;
@@ -209,26 +222,31 @@ namespace Backup_Updater
                 {
                     await Task.Run(() =>
                     {
-                        var newconnection = new SQLiteConnection("Data Source=" + SettingsDB);
-                        newconnection.Open();
-                        SQLiteDataReader dr = new SQLiteCommand(sql, newconnection).ExecuteReader();
-                        while (dr.Read())
+                        using (var newconnection = new SQLiteConnection("Data Source=" + SettingsDB))
                         {
-                            try
+                            newconnection.Open();
+                            using (SQLiteCommand cmd = new SQLiteCommand(sql, newconnection))
+                            using (SQLiteDataReader dr = cmd.ExecuteReader())
                             {
-                                RecordSetDetail newrecord = new RecordSetDetail();
-                                foreach (string col in columns)
+                                while (dr.Read())
                                 {
-                                    newrecord.Column = col;
-                                    newrecord.Data = dr[col].ToString();
-                                }
-                                records.Add(newrecord);
-                            }
-                            catch { }
+                                    try
+                                    {
+                                        RecordSetDetail newrecord = new RecordSetDetail();
+                                        foreach (string col in columns)
+                                        {
+                                            newrecord.Column = col;
+                                            newrecord.Data = dr[col].ToString();
+                                        }
+                                        records.Add(newrecord);
+                                    }
+                                    catch { }
 
+                                }
+                                dr.Close();
+                            }
+                            newconnection.Close();
                         }
-                        dr.Close();
-                        newconnection.Close();
                     });
                 }
 
@@ -256,15 +274,23 @@ namespace Backup_Updater
                     {
                         try
                         {
-                            var newconnection = new SQLiteConnection("Data Source=" + FilesDB);
-                            newconnection.Open();
-                            SQLiteCommand cmd = new SQLiteCommand(sql, newconnection);
-                            cmd.ExecuteNonQuery();
-                            newconnection.Close();
-                            executionresult = true;
+                            using (var newconnection = new SQLiteConnection("Data Source=" + FilesDB))
+                            using (SQLiteCommand cmd = new SQLiteCommand(sql, newconnection))
+                            {
+                                newconnection.Open();
+                                cmd.ExecuteNonQuery();
+                                newconnection.Close();
+                                executionresult = true;
+                            }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            // A column that an interrupted earlier run added already is no failure.
+                            if (!ex.Message.Contains("duplicate column name"))
+                            {
+                                updatefailed = true;
+                                Serilog.Log.Information("Error while executing query for files db. Error: {0}", ex.Message);
+                            }
                         }
                     });
                     return executionresult;
@@ -294,12 +320,14 @@ namespace Backup_Updater
                 {
                     await Task.Run(() =>
                     {
-                        var newconnection = new SQLiteConnection("Data Source=" + WatchlistDB);
-                        newconnection.Open();
-                        SQLiteCommand cmd = new SQLiteCommand(sql, newconnection);
-                        cmd.ExecuteNonQuery();
-                        newconnection.Close();
-                        executionresult = true;
+                        using (var newconnection = new SQLiteConnection("Data Source=" + WatchlistDB))
+                        using (SQLiteCommand cmd = new SQLiteCommand(sql, newconnection))
+                        {
+                            newconnection.Open();
+                            cmd.ExecuteNonQuery();
+                            newconnection.Close();
+                            executionresult = true;
+                        }
                     });
                     return executionresult;
                 }
