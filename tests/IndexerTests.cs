@@ -8,7 +8,7 @@ namespace Tests
 {
     public class IndexerTests
     {
-        static readonly string RendaNia = Data.Built("002_RendaNia", "RendaNia.exe");
+        static readonly string RendaNia = Data.Built("RendaNia", "RendaNia.exe");
         static readonly string Folder = Path.Combine(Path.GetTempPath(), "indexer-test");
 
         static void MakeFiles()

@@ -14,7 +14,7 @@ namespace Tests
     /// </summary>
     public class ServiceTests
     {
-        static readonly string Dir = Path.GetDirectoryName(Data.Built("005_mbk20Schedular", "mbk20Schedular.exe"));
+        static readonly string Dir = Path.GetDirectoryName(Data.Built("mbk20Schedular", "mbk20Schedular.exe"));
         static readonly string Lock = Path.Combine(Path.GetTempPath(), "mbk20Schedular-test.lock");
         static readonly string Folder = Path.Combine(Path.GetTempPath(), "service-test");
 

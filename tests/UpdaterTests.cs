@@ -6,7 +6,7 @@ namespace Tests
 {
     public class UpdaterTests
     {
-        static int RunUpdater() => Data.Run("xvfb-run", "-a mono \"" + Data.Built("001_BackupUpdater", "BackupUpdater.exe") + "\"");
+        static int RunUpdater() => Data.Run("xvfb-run", "-a mono \"" + Data.Built("BackupUpdater", "BackupUpdater.exe") + "\"");
 
         static void MakeDatabases(string version, bool withWatchlist)
         {

@@ -16,7 +16,7 @@ namespace Tests
         {
             Data.Reset();
             Data.Exec(Data.Settings, "INSERT INTO backupconfig (trialnumber, lastknowmelverex) VALUES ('1', @p0)", version);
-            Assert.Equal(0, Data.Mono(Data.Built("004_mbackupschworker20", "mbackupschworker20.exe"), "-hide", 60));
+            Assert.Equal(0, Data.Mono(Data.Built("mbackupschworker20", "mbackupschworker20.exe"), "-hide", 60));
             Assert.Equal(versionAfter, Data.Query(Data.Settings, "SELECT lastknowmelverex FROM backupconfig"));
             Assert.Equal(error, Data.Query(Data.Settings, "SELECT igoterror FROM backupconfig"));
             Assert.Contains("Worker Launched", Data.Log());
