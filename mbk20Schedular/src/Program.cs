@@ -123,17 +123,17 @@ namespace mbk20_Schedular
             return values;
         }
 
-        public static void fileSysetmWatcher_Changed(object sender, FileSystemEventArgs e)
+        public static void fileSystemWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             markChanged(e.FullPath);
         }
 
-        public static void fileSysetmWatcher_deleted(object sender, FileSystemEventArgs e)
+        public static void fileSystemWatcher_deleted(object sender, FileSystemEventArgs e)
         {
             markDeleted(e.FullPath);
         }
 
-        public static void fileSysetmWatcher_Renamed(object sender, RenamedEventArgs e)
+        public static void fileSystemWatcher_Renamed(object sender, RenamedEventArgs e)
         {
             markDeleted(e.OldFullPath);
             markChanged(e.FullPath);

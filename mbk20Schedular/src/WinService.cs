@@ -22,7 +22,7 @@ namespace mbk20_Schedular
         private ManualResetEvent _stop = new ManualResetEvent(false);
         private static string _state = "";
 
-        private static int merTimed = 0;
+        private static int passesSinceWatchRebuild = 0;
         static Dictionary<string, FileSystemWatcher> _watchers = new Dictionary<string, FileSystemWatcher>();
         /// <summary>
         /// The "backupdirsupdated" value the watchers were last built from. It is empty at startup,
@@ -35,23 +35,23 @@ namespace mbk20_Schedular
         /// Counts the passes a restart request has stayed unserved. The request is dropped on the
         /// 41st.
         /// </summary>
-        static int mbckupschdulwrker20Restarttries = 0;
+        static int mbackupschworker20Restarttries = 0;
         /// <summary>
         /// The presence of this file is the request for the indexer to pause.
         /// </summary>
-        static string IndexStopFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20", "indexpause.ob");
+        static string IndexStopFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20", "indexpause.ob");
         static object threadLock = new object();
         /// <summary>
         /// Counts readings at or above 98% since the last reading at or below 50%. Readings in
         /// between neither add to it nor reset it.
         /// </summary>
-        static int cpuUsageLastover90 = 0;
+        static int cpuUsageOver98Count = 0;
         /// <summary>
         /// The presence of this file is a request to restart the worker. It is deleted once the
         /// request is served or given up.
         /// </summary>
-        static string mbackupschworker20RestartFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20", "initmbackupschworker20.ob");
-        static string settingsDataBase = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20", "settings.db");
+        static string mbackupschworker20RestartFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20", "initmbackupschworker20.ob");
+        static string settingsDataBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20", "settings.db");
 
 
         /// <summary>
@@ -112,25 +112,25 @@ namespace mbk20_Schedular
                 {
                     // Everything below reads the settings database, so without it the pass only
                     // logs.
-                    if (System.IO.File.Exists(settingsDataBase))
+                    if (File.Exists(settingsDataBase))
                     {
                         checkrestartMbackupschworker20();
                         ProcessorUsage processorUsage = new ProcessorUsage();
                         float cpuusage = processorUsage.GetCurrentValue();
                         var indexrunningdt = Program.getSettingsData("indexrunningdt");
-                        var LastIsrunningdatetime = Program.getSettingsData("isrunningdatetime");
+                        var isrunningdatetime = Program.getSettingsData("isrunningdatetime");
                         var indexcompleted = Program.getSettingsData("indexcompleted");
 
 
                         if (cpuusage <= 50)
                         {
-                            cpuUsageLastover90 = 0;
+                            cpuUsageOver98Count = 0;
                             // These date parses are outside the inner try. An unparsable value
                             // lands in the outer catch and skips the watchers and scheduling for
                             // this minute.
                             if ((DateTime.UtcNow - Convert.ToDateTime(indexrunningdt)).TotalMinutes > 20)
                             {
-                                if ((DateTime.UtcNow - Convert.ToDateTime(LastIsrunningdatetime)).TotalMinutes > 20)
+                                if ((DateTime.UtcNow - Convert.ToDateTime(isrunningdatetime)).TotalMinutes > 20)
                                 {
                                     // The indexer starts only when CPU is at most 50%, both
                                     // timestamps are more than 20 minutes old, the last completion
@@ -142,7 +142,7 @@ namespace mbk20_Schedular
                                         if ((DateTime.UtcNow - Convert.ToDateTime(indexcompleted)).TotalDays > 1 && Program.myincludeDirs.Count > 0)
                                         {
 
-                                            logThis("Requesting index start. Back run stats: " + LastIsrunningdatetime);
+                                            logThis("Requesting index start. Back run stats: " + isrunningdatetime);
                                             runIndexer();
 
                                             logThis("Request Complete");
@@ -166,7 +166,7 @@ namespace mbk20_Schedular
 
                                 // The pause check fires on the sixth reading of 98% or more. The
                                 // counter is then reset whether or not a pause was requested.
-                                if (cpuUsageLastover90 >= 5)
+                                if (cpuUsageOver98Count >= 5)
                                 {
                                     if ((DateTime.UtcNow - Convert.ToDateTime(indexcompleted)).TotalMinutes < 14)
                                     {
@@ -183,11 +183,11 @@ namespace mbk20_Schedular
                                             }
                                         }
                                     }
-                                    cpuUsageLastover90 = 0;
+                                    cpuUsageOver98Count = 0;
                                 }
                                 else
                                 {
-                                    cpuUsageLastover90++;
+                                    cpuUsageOver98Count++;
                                 }
                             }
                             catch (Exception ex)
@@ -200,20 +200,20 @@ namespace mbk20_Schedular
 
                         //update any watching directories
                         var watcheddirsupdated = Program.getSettingsData("backupdirsupdated");
-                        var datcompareWatchers = "";
+                        var datecompareWatchers = "";
                         // An empty stamp counts as unchanged. Watchers are rebuilt only when a
                         // non-empty stamp differs from the last one applied.
                         if (watcheddirsupdated.Length > 0)
                         {
-                            datcompareWatchers = watcheddirsupdated;
+                            datecompareWatchers = watcheddirsupdated;
                         }
                         else
                         {
-                            datcompareWatchers = lastwatchupdated;
+                            datecompareWatchers = lastwatchupdated;
                         }
 
 
-                        if (datcompareWatchers != lastwatchupdated)
+                        if (datecompareWatchers != lastwatchupdated)
                         {
                             // Passes can overlap while a restart request holds one, so only one
                             // at a time rebuilds the watchers.
@@ -242,7 +242,6 @@ namespace mbk20_Schedular
                                             Program.myincludeDirs.Add(sqldr["includedir"].ToString());
                                         }
                                         sqldr.Close();
-                                        if (sqldr != null) { sqldr.Dispose(); }
                                     }
 
                                     sqliteconn.Close();
@@ -302,9 +301,9 @@ namespace mbk20_Schedular
                                         watcher.Filter = "*.*";
                                         watcher.IncludeSubdirectories = true;
                                         watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
-                                        watcher.Deleted += new FileSystemEventHandler(Program.fileSysetmWatcher_deleted);
-                                        watcher.Renamed += new RenamedEventHandler(Program.fileSysetmWatcher_Renamed);
-                                        watcher.Changed += new FileSystemEventHandler(Program.fileSysetmWatcher_Changed);
+                                        watcher.Deleted += new FileSystemEventHandler(Program.fileSystemWatcher_deleted);
+                                        watcher.Renamed += new RenamedEventHandler(Program.fileSystemWatcher_Renamed);
+                                        watcher.Changed += new FileSystemEventHandler(Program.fileSystemWatcher_Changed);
 
                                         watcher.EnableRaisingEvents = true;
                                         _watchers.Add(dir, watcher);
@@ -312,17 +311,17 @@ namespace mbk20_Schedular
                                 }
                                 // Saved only after a full rebuild, so a failed rebuild is retried
                                 // on the next minute.
-                                lastwatchupdated = datcompareWatchers;
+                                lastwatchupdated = datecompareWatchers;
 
 
 
                             }
                             catch (Exception ex) { logThis("readdirs error: " + ex.Message); }
-                            merTimed = 0;
+                            passesSinceWatchRebuild = 0;
                         }
                         else
                         {
-                            merTimed++;
+                            passesSinceWatchRebuild++;
                         }
 
                         // Scheduling is skipped while the worker is running, so a running backup
@@ -331,7 +330,7 @@ namespace mbk20_Schedular
                         {
                             try
                             {
-                                var Task_dateandtime = "";
+                                var task_dateandtime = "";
                                 var task_interval = "";
                                 var task_twicedaily = "";
                                 var task_daysofweek = "";
@@ -348,7 +347,7 @@ namespace mbk20_Schedular
                                         // nothing is scheduled.
                                         if (sqldrs.Read())
                                         {
-                                            Task_dateandtime = sqldrs["task_dateandtime"].ToString();
+                                            task_dateandtime = sqldrs["task_dateandtime"].ToString();
                                             task_interval = sqldrs["task_interval"].ToString();
                                             task_twicedaily = sqldrs["task_twicedaily"].ToString();
                                             task_daysofweek = sqldrs["task_daysofweek"].ToString();
@@ -364,7 +363,7 @@ namespace mbk20_Schedular
                                 // Today's date with the stored time of day. For example, a stored
                                 // 14:30 gives today at 14:30:00. The time is written in 24-hour
                                 // form, since a culture may have no AM/PM designators.
-                                var datecomp = System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("HH:mm:ss");
+                                var datecomp = DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(task_dateandtime).ToString("HH:mm:ss");
 
 
 
@@ -378,16 +377,16 @@ namespace mbk20_Schedular
                                             // The start window is 1 to 5 minutes after the
                                             // scheduled time. A schedule of 14:30 can start on the
                                             // ticks from 14:31 to 14:35.
-                                            if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
+                                            if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
                                             {
-                                                if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
+                                                if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                 {
                                                     // Records the scheduled slot with the current AM/PM
                                                     // (the invariant one, which every culture parses),
                                                     // not the actual start time. Once it is set, later
                                                     // ticks take the branch below, whose 10-minute check
                                                     // stops a second start in the same window.
-                                                    updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
+                                                    updateTaskLrun(DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(task_dateandtime).ToString("hh:mm:ss") + " " + DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                     runWorker();
                                                 }
 
@@ -402,13 +401,13 @@ namespace mbk20_Schedular
                                                 // English names such as "monday". Split does not
                                                 // trim, so entries must have no spaces around the
                                                 // commas.
-                                                if (day.ToLower() == CultureInfo.InvariantCulture.Calendar.GetDayOfWeek(System.DateTime.Now).ToString().ToLower())
+                                                if (day.ToLower() == CultureInfo.InvariantCulture.Calendar.GetDayOfWeek(DateTime.Now).ToString().ToLower())
                                                 {
-                                                    if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
+                                                    if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
                                                     { 
-                                                        if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
+                                                        if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                         {
-                                                            updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
+                                                            updateTaskLrun(DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(task_dateandtime).ToString("hh:mm:ss") + " " + DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                             runWorker();
                                                             // Only one start per tick, even if a day is listed
                                                             // twice.
@@ -423,7 +422,7 @@ namespace mbk20_Schedular
                                     else
                                     {
                                         // Stops a second start within the same 5-minute window.
-                                        if ((System.DateTime.Now - Convert.ToDateTime(task_lastrun)).TotalMinutes > 10)
+                                        if ((DateTime.Now - Convert.ToDateTime(task_lastrun)).TotalMinutes > 10)
                                         {
                                             if (task_interval.ToLower() == "daily")
                                             {
@@ -434,19 +433,19 @@ namespace mbk20_Schedular
                                                     // with the current AM/PM keeps later starts on the
                                                     // schedule: a schedule of 08:00 run at 20:05 records
                                                     // 08:00:00 PM, so the next start is due at 08:00 AM.
-                                                    if ((System.DateTime.Now - Convert.ToDateTime(task_lastrun)).TotalHours >= 12)
+                                                    if ((DateTime.Now - Convert.ToDateTime(task_lastrun)).TotalHours >= 12)
                                                     {
-                                                        updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
+                                                        updateTaskLrun(DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(task_dateandtime).ToString("hh:mm:ss") + " " + DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                         runWorker();
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
+                                                    if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
                                                     {
-                                                        if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
+                                                        if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                         {
-                                                            updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
+                                                            updateTaskLrun(DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(task_dateandtime).ToString("hh:mm:ss") + " " + DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                             runWorker();
                                                         }
                                                     }
@@ -457,14 +456,14 @@ namespace mbk20_Schedular
                                                 var checkdays = task_daysofweek.Split(',');
                                                 foreach (var day in checkdays)
                                                 {
-                                                    if (day.ToLower() == CultureInfo.InvariantCulture.Calendar.GetDayOfWeek(System.DateTime.Now).ToString().ToLower())
+                                                    if (day.ToLower() == CultureInfo.InvariantCulture.Calendar.GetDayOfWeek(DateTime.Now).ToString().ToLower())
                                                     {
-                                                        if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
+                                                        if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes >= 1)
                                                         {
-                                                            if ((System.DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
+                                                            if ((DateTime.Now - Convert.ToDateTime(datecomp)).TotalMinutes <= 5)
                                                             {
 
-                                                                updateTaskLrun(System.DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(Task_dateandtime).ToString("hh:mm:ss") + " " + System.DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
+                                                                updateTaskLrun(DateTime.Now.ToShortDateString() + " " + Convert.ToDateTime(task_dateandtime).ToString("hh:mm:ss") + " " + DateTime.Now.ToString("tt", CultureInfo.InvariantCulture));
                                                                 runWorker();
                                                                 break;
                                                             }
@@ -515,33 +514,33 @@ namespace mbk20_Schedular
                     lock (threadLock)
                     {
                         logThis("Worker requested a restart");
-                        mbckupschdulwrker20Restarttries++;
-                        if (mbckupschdulwrker20Restarttries > 40)
+                        mbackupschworker20Restarttries++;
+                        if (mbackupschworker20Restarttries > 40)
                         {
                             logThis("Tried unsuccessfully many times to restart the worker. The worker restart request is being removed");
-                            mbckupschdulwrker20Restarttries = 0;
-                            System.IO.File.Delete(mbackupschworker20RestartFile);
+                            mbackupschworker20Restarttries = 0;
+                            File.Delete(mbackupschworker20RestartFile);
                             return;
                         }
                         if (Process.GetProcessesByName("mbackupschworker20").Length == 0)//it's not running
                         {
-                            var folderPth = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20");
+                            var datafolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20");
                             // Holds the time of the last restart, which spaces restarts at least
                             // 30 minutes apart.
-                            var logpath = System.IO.Path.Combine(folderPth, "restartmon2.ob");
+                            var restartstampfile = Path.Combine(datafolder, "restartmon2.ob");
                             DateTime lastwritestartDate = DateTime.Now;
                             var createdFile = false;
                             // On the first request the stamp is created with the current time.
                             // createdFile lets this first request through the 30-minute check.
-                            if (!File.Exists(logpath))
+                            if (!File.Exists(restartstampfile))
                             {
-                                System.IO.File.AppendAllText(logpath, lastwritestartDate.ToString());
+                                File.AppendAllText(restartstampfile, lastwritestartDate.ToString());
                                 createdFile = true;
                             }
 
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
 
-                            var readtxt = System.IO.File.ReadAllLines(logpath);
+                            var readtxt = File.ReadAllLines(restartstampfile);
                             if (readtxt[0].Length > 0)
                             {
 
@@ -550,7 +549,7 @@ namespace mbk20_Schedular
 
 
 
-                            if ((System.DateTime.Now - lastwritestartDate).TotalMinutes < 30 && !createdFile)
+                            if ((DateTime.Now - lastwritestartDate).TotalMinutes < 30 && !createdFile)
                             {
                                 logThis("The last worker restart request was less than 30 minutes ago. Quitting for now");
                                 // The request file is kept, so the request is retried next minute
@@ -563,11 +562,11 @@ namespace mbk20_Schedular
                             Thread.Sleep(5 * 60 * 1000);
                             //recreate file
 
-                            using (StreamWriter writer = new StreamWriter(logpath))
+                            using (StreamWriter writer = new StreamWriter(restartstampfile))
                             {
                                 // The stamp is written before the start, so the next restart is
                                 // spaced from this moment.
-                                writer.WriteLine(System.DateTime.Now.ToString());
+                                writer.WriteLine(DateTime.Now.ToString());
                             }
                             //start worker
 
@@ -575,8 +574,8 @@ namespace mbk20_Schedular
                             runWorker();
                             // The request is cleared once runWorker returns. runWorker logs its
                             // own start errors and does not throw.
-                            mbckupschdulwrker20Restarttries = 0;
-                            System.IO.File.Delete(mbackupschworker20RestartFile);
+                            mbackupschworker20Restarttries = 0;
+                            File.Delete(mbackupschworker20RestartFile);
                             logThis("Worker restart request successful");
 
                         }
@@ -686,9 +685,9 @@ namespace mbk20_Schedular
             try
             {
                 string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\melverex20";
-                if (!System.IO.Directory.Exists(folderPath))
+                if (!Directory.Exists(folderPath))
                 {
-                    System.IO.Directory.CreateDirectory(folderPath);
+                    Directory.CreateDirectory(folderPath);
                 }
                 StreamWriter w = new StreamWriter(new FileStream(folderPath + "\\servicelog.txt", FileMode.OpenOrCreate, FileAccess.Write));
                 // OpenOrCreate starts at offset 0, so seeking to the end turns the write into an
@@ -708,12 +707,12 @@ namespace mbk20_Schedular
         public static String sqldatabase()
         {
             string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\melverex20";
-            var mers = System.IO.Directory.Exists(folderPath);
+            var folderExists = Directory.Exists(folderPath);
             try
             {
-                if (!mers)
+                if (!folderExists)
                 {
-                    System.IO.Directory.CreateDirectory(folderPath);
+                    Directory.CreateDirectory(folderPath);
                 }
             }
             catch
@@ -721,7 +720,7 @@ namespace mbk20_Schedular
                 return "Data Source=dummp.db";
 
             }
-            if (System.IO.File.Exists(folderPath + "\\settings.db"))
+            if (File.Exists(folderPath + "\\settings.db"))
             {
                 return "Data Source=" + folderPath + "\\settings.db";
 
