@@ -56,12 +56,12 @@ namespace RalriNex
         
         public static string GetPlatForm() {
             
-            string sqlitename = Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
-            if (!string.IsNullOrEmpty(sqlitename) )
+            string librarypath = Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
+            if (!string.IsNullOrEmpty(librarypath) )
             {
-                if (sqlitename.Contains("RalriNex"))
+                if (librarypath.Contains("RalriNex"))
                 {
-                    if (Directory.Exists(sqlitename))
+                    if (Directory.Exists(librarypath))
                     {
                         return "Synology";
                     }
@@ -89,7 +89,7 @@ namespace RalriNex
             try
             {
                 Log.Information("@@ Entering DoBackup");
-                var auto = new System.Timers.Timer();
+                var statustimer = new System.Timers.Timer();
                 string lastknowmelverex = "PURGEME";
                 string workfolder = string.Empty;
                 AppSettings.registryvalue = readRegistryValue();
@@ -282,8 +282,7 @@ namespace RalriNex
                 else
                 {
                     try {
-                        DateTime date1 = new DateTime(2018, 2, 27);
-                        date1 = Convert.ToDateTime(AppSettings.regionstring);
+                        DateTime date1 = Convert.ToDateTime(AppSettings.regionstring);
                         DateTime date2 = DateTime.UtcNow;
                         var result = date2 - date1;
                         var totdays = result.TotalDays;
@@ -299,9 +298,9 @@ namespace RalriNex
                 }
 
                 AppSettings.threadbackingup = new string[threadcount];
-                auto.Elapsed += new ElapsedEventHandler(auto_Elapsed);
-                auto.Interval = 1500;
-                auto.Start();
+                statustimer.Elapsed += new ElapsedEventHandler(statustimer_Elapsed);
+                statustimer.Interval = 1500;
+                statustimer.Start();
                 Log.Information(StringLookup.Get(1764105186));
                 AppSettings.statestage = StringLookup.Get(1764105155);
                 AppSettings.updatestatus();
@@ -319,32 +318,32 @@ namespace RalriNex
                 AppSettings.statestage = "__Reports";
                 AppSettings.updatestatus();
                 if (AppSettings.thecontrols) {
-                    string ddata = string.Empty;
-                    string timez = string.Empty;
-                    string docsync = string.Empty;
-                    string optupload = string.Empty;
+                    string reportdata = string.Empty;
+                    string times = string.Empty;
+                    string errorreport = string.Empty;
+                    string errorlines = string.Empty;
                     string failedfiles = string.Empty;
-                    timez = timez + StringLookup.Get(1764104763) + DateTime.Now.ToLocalTime().ToString() + "'";
+                    times = times + StringLookup.Get(1764104763) + DateTime.Now.ToLocalTime().ToString() + "'";
                     if (AppSettings.getfiles(workfolder, StringLookup.Get(1764106295), true).Length == 0)
                     {
                         await doCheckMultipartTask();
                     }
                     if (AppSettings.errorlist.Count > 0)
                     {
-                        docsync = StringLookup.Get(1764104711);
+                        errorreport = StringLookup.Get(1764104711);
                         foreach (string error in AppSettings.errorlist)
                         {
-                            optupload = optupload + error + StringLookup.Get(1764104852);
+                            errorlines = errorlines + error + StringLookup.Get(1764104852);
                         }
-                        docsync = docsync + Uri.EscapeDataString(docsync) + Uri.EscapeDataString(optupload);
+                        errorreport = errorreport + Uri.EscapeDataString(errorreport) + Uri.EscapeDataString(errorlines);
                     }
                     if (AppSettings.skippedfiles.Count > 0)
                     {
-                        docsync += Uri.EscapeDataString(StringLookup.Get(1764105583));
+                        errorreport += Uri.EscapeDataString(StringLookup.Get(1764105583));
                     }
                     if (filesuploaded + AppSettings.filesbackedup == 0L)
                     {
-                        docsync += Uri.EscapeDataString(StringLookup.Get(1764105661));
+                        errorreport += Uri.EscapeDataString(StringLookup.Get(1764105661));
                     }
 
                     connection = new SQLiteConnection(AppSettings.buildsqlitedatabase());
@@ -374,42 +373,42 @@ namespace RalriNex
                     }
                     if (failedfiles.Length > 1)
                     {
-                        docsync = docsync + Uri.EscapeDataString(StringLookup.Get(1764106108)) + Uri.EscapeDataString(failedfiles);
+                        errorreport = errorreport + Uri.EscapeDataString(StringLookup.Get(1764106108)) + Uri.EscapeDataString(failedfiles);
                     }
-                    if (docsync.Length > 1)
+                    if (errorreport.Length > 1)
                     {
-                        ddata = ddata + StringLookup.Get(1764106034) + docsync;
+                        reportdata = reportdata + StringLookup.Get(1764106034) + errorreport;
                     }
                     if (AppSettings.bktName.ToLower() == StringLookup.Get(1764106014))
                     {
-                        if (docsync.Length > 1)
+                        if (errorreport.Length > 1)
                         {
-                            timez = timez + StringLookup.Get(1764106002) + DateTime.Now.ToLocalTime().ToString() + "'";
+                            times = times + StringLookup.Get(1764106002) + DateTime.Now.ToLocalTime().ToString() + "'";
                         }
                         else
                         {
-                            timez = timez + StringLookup.Get(1764106206) + DateTime.Now.ToLocalTime().ToString() + "'";
+                            times = times + StringLookup.Get(1764106206) + DateTime.Now.ToLocalTime().ToString() + "'";
                         }
                     }
                     if (AppSettings.bktName.ToLower() == StringLookup.Get(1764106122))
                     {
-                        ddata += StringLookup.Get(1764106142);
-                        ddata = ddata + StringLookup.Get(1764105824) + Uri.EscapeDataString(AppSettings.bktKey);
+                        reportdata += StringLookup.Get(1764106142);
+                        reportdata = reportdata + StringLookup.Get(1764105824) + Uri.EscapeDataString(AppSettings.bktKey);
                     }
                     string localversion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.Replace(".", string.Empty);
-                    ddata = ddata + StringLookup.Get(1764107702) + Uri.EscapeDataString(AppSettings.axtoken);
-                    ddata = ddata + StringLookup.Get(1764105792) + LinuxDateGuy.ToUnixTimestamp(DateTime.UtcNow).ToString();
-                    ddata = ddata + StringLookup.Get(1764105774) + AppSettings.bktBucketName;
-                    ddata = ddata + StringLookup.Get(1764105778) + (filesuploaded + AppSettings.filesbackedup).ToString();
-                    ddata = ddata + StringLookup.Get(1764105759) + AppSettings.getstats();
-                    ddata = ddata + StringLookup.Get(1764105963) + AppSettings.bktSecret;
-                    ddata = ddata + StringLookup.Get(1764105970) + localversion;
+                    reportdata = reportdata + StringLookup.Get(1764107702) + Uri.EscapeDataString(AppSettings.axtoken);
+                    reportdata = reportdata + StringLookup.Get(1764105792) + LinuxDateGuy.ToUnixTimestamp(DateTime.UtcNow).ToString();
+                    reportdata = reportdata + StringLookup.Get(1764105774) + AppSettings.bktBucketName;
+                    reportdata = reportdata + StringLookup.Get(1764105778) + (filesuploaded + AppSettings.filesbackedup).ToString();
+                    reportdata = reportdata + StringLookup.Get(1764105759) + AppSettings.getstats();
+                    reportdata = reportdata + StringLookup.Get(1764105963) + AppSettings.bktSecret;
+                    reportdata = reportdata + StringLookup.Get(1764105970) + localversion;
                     try
                     {
                         string setting = AppSettings.readsetting(StringLookup.Get(1764105944));
                         if (setting.Length < 1)
                         {
-                            timez = timez + StringLookup.Get(1764105898) + AppSettings.getstats() + "'";
+                            times = times + StringLookup.Get(1764105898) + AppSettings.getstats() + "'";
                         }
                         else
                         {
@@ -417,7 +416,7 @@ namespace RalriNex
                             {
                                 if (Convert.ToInt32(setting) <= 1)
                                 {
-                                    timez = timez + StringLookup.Get(1764105898) + AppSettings.getstats() + "'";
+                                    times = times + StringLookup.Get(1764105898) + AppSettings.getstats() + "'";
                                 }
                             }
                             catch
@@ -426,7 +425,7 @@ namespace RalriNex
                         }
                         connection = new SQLiteConnection(AppSettings.dbconnectionstring());
                         connection.Open();
-                        new SQLiteCommand(StringLookup.Get(1764105911) + timez, connection).ExecuteNonQuery();
+                        new SQLiteCommand(StringLookup.Get(1764105911) + times, connection).ExecuteNonQuery();
                         connection.Close();
                     }
                     catch (Exception ex)
@@ -438,7 +437,7 @@ namespace RalriNex
                     report = AppSettings.httpPost(StringLookup.Get(1764107537),
                         StringLookup.Get(1764107728) + Uri.EscapeDataString(AppSettings.axemail)
                         + StringLookup.Get(1764107685) + Uri.EscapeDataString(AppSettings.registryvalue)
-                        + StringLookup.Get(1764102461) + ddata);
+                        + StringLookup.Get(1764102461) + reportdata);
                     AppSettings.splitreport = report.Split('|');
                     if (MelveRex.GetPlatForm() == "Synology")
                     {
@@ -705,7 +704,7 @@ namespace RalriNex
                     AppSettings.runsql(StringLookup.Get(1764102157) + DateTime.UtcNow.ToString(StringLookup.Get(1764111483)) + StringLookup.Get(1764102399));
                     AppSettings.statestage = string.Format(StringLookup.Get(1764103565), "true", StringLookup.Get(1764112541));
                     AppSettings.reportbackup(AppSettings.statestage);
-                    auto.Stop();
+                    statustimer.Stop();
                     Environment.Exit(0);
                 }
             }
@@ -730,230 +729,224 @@ namespace RalriNex
 
         private async Task runBackupLoop()
         {
-            try
+            AppSettings.backupstatustimes = new DateTime[threadcount];
+            AppSettings.thecontrols = true;
+            Task[] tasks = new Task[threadcount];
+            ensureTempFolder();
+            if (remoteprefix.Length < 1)
             {
-                AppSettings.backupstatustimes = new DateTime[threadcount];
-                AppSettings.thecontrols = true;
-                Task[] tasks = new Task[threadcount];
-                ensureTempFolder();
-                if (remoteprefix.Length < 1)
+                if (AppSettings.splitreport[5].Length > 0)
                 {
-                    if (AppSettings.splitreport[5].Length > 0)
-                    {
-                        remoteprefix = AppSettings.splitreport[5];
-                    }
-                    else
-                    {
-                        remoteprefix = StringLookup.Get(1764103983);
-                    }
+                    remoteprefix = AppSettings.splitreport[5];
                 }
-                Log.Information(StringLookup.Get(1764103970));
-                if (MelveRex.GetPlatForm() == "Synology")
+                else
                 {
-                    var roots = new Hashtable();
-                    var snapshotstate = new Hashtable();
-                    Log.Information(StringLookup.Get(1764103959));
-                    foreach (string includepath in AppSettings.saveincludepaths)
-                    {
-                        if (Path.IsPathRooted(includepath) && !AppSettings.isfolderstorebackup(includepath))
-                        {
-                            try
-                            {
-                                roots.Add(Path.GetPathRoot(includepath), Path.GetPathRoot(includepath));
-                            }
-                            catch
-                            {
-                            }
-                        }
-                    }
-                    foreach (string includepath in AppSettings.temparchfolderincludepaths)
-                    {
-                        if (Path.IsPathRooted(includepath) && !AppSettings.isfolderstorebackup(includepath))
-                        {
-                            try
-                            {
-                                roots.Add(Path.GetPathRoot(includepath), Path.GetPathRoot(includepath));
-                            }
-                            catch
-                            {
-                            }
-                        }
-                    }
-                    foreach (DictionaryEntry root in roots)
-                    {
-                        snapshotstate.Add(root.Key, root.Value);
-                    }
-                    Log.Information(StringLookup.Get(1764104189));
-                    AppSettings.loadsnapshots();
-                    foreach (DictionaryEntry root in roots)
-                    {
-                        foreach (BackupItem snapshot in AppSettings.snapshots)
-                        {
-                            if (snapshot.getdrive() == root.Key.ToString())
-                            {
-                                var checkprocess = new Process();
-                                checkprocess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
-                                checkprocess.StartInfo.FileName = Environment.CurrentDirectory + StringLookup.Get(1764102429);
-                                checkprocess.StartInfo.Arguments = StringLookup.Get(1764104130) + snapshot.getid();
-                                checkprocess.StartInfo.UseShellExecute = false;
-                                checkprocess.StartInfo.CreateNoWindow = true;
-                                checkprocess.StartInfo.RedirectStandardOutput = true;
-                                checkprocess.Start();
-                                string lastline = string.Empty;
-                                while (!checkprocess.StandardOutput.EndOfStream)
-                                {
-                                    lastline = checkprocess.StandardOutput.ReadLine();
-                                }
-                                if (lastline.Length > 0 && JsonConvert.DeserializeObject<ZalbeliaVssResponse>(lastline).Response == StringLookup.Get(1764104111))
-                                {
-                                    snapshotstate[root.Key] = StringLookup.Get(1764104099);
-                                }
-                            }
-                        }
-                    }
-                    foreach (DictionaryEntry root in snapshotstate)
-                    {
-                        if (root.Value.ToString() != StringLookup.Get(1764104099))
-                        {
-                            Log.Information(StringLookup.Get(1764104118));
-                            AppSettings.statestage = StringLookup.Get(1764104086);
-                            var createprocess = new Process();
-                            createprocess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
-                            createprocess.StartInfo.FileName = Environment.CurrentDirectory + StringLookup.Get(1764102429);
-                            createprocess.StartInfo.Arguments = StringLookup.Get(1764103717) + root.Key.ToString();
-                            createprocess.StartInfo.UseShellExecute = false;
-                            createprocess.StartInfo.CreateNoWindow = true;
-                            createprocess.StartInfo.RedirectStandardOutput = true;
-                            createprocess.Start();
-                            string output = string.Empty;
-                            while (!createprocess.StandardOutput.EndOfStream)
-                            {
-                                output = createprocess.StandardOutput.ReadLine();
-                            }
-                            if (output.Length > 0)
-                            {
-                                ZalbeliaVssResponse response = JsonConvert.DeserializeObject<ZalbeliaVssResponse>(output);
-                                if (response.Status == "AAA")
-                                {
-                                    AppSettings.runsql(StringLookup.Get(1764103731) + response.guid
-                                        + StringLookup.Get(1764103885) + root.Key.ToString()
-                                        + StringLookup.Get(1764103885) + response.Response
-                                        + StringLookup.Get(1764103885) + LinuxDateGuy.ToUnixTimestamp(DateTime.UtcNow).ToString()
-                                        + StringLookup.Get(1764103879));
-                                    AppSettings.loadsnapshots();
-                                }
-                            }
-                        }
-                    }
+                    remoteprefix = StringLookup.Get(1764103983);
                 }
-                Log.Information("@@ Entering DoBackup");
-                AppSettings.statestage = StringLookup.Get(1764103896);
-                totalfiles = AppSettings.countnewfiles() + AppSettings.countmodifiedfiles();
-                var manager = new BackupManager();
-                for (int slot = 0; slot < AppSettings.threadbackingup.Length; slot++)
+            }
+            Log.Information(StringLookup.Get(1764103970));
+            if (MelveRex.GetPlatForm() == "Synology")
+            {
+                var roots = new Hashtable();
+                var snapshotstate = new Hashtable();
+                Log.Information(StringLookup.Get(1764103959));
+                foreach (string includepath in AppSettings.saveincludepaths)
                 {
-                    AppSettings.threadbackingup[slot] = StringLookup.Get(1764103819);
-                }
-                for (int phase = 0; phase < 3; phase++)
-                {
-                    long rounds = 0L;
-                    if (phase == 0)
-                    {
-                        rounds = countQueueFiles();
-                    }
-                    if (phase == 1)
-                    {
-                        rounds = AppSettings.countnewfiles();
-                    }
-                    if (phase == 2)
-                    {
-                        rounds = AppSettings.countmodifiedfiles();
-                    }
-                    if (rounds <= 0L)
-                    {
-                        continue;
-                    }
-                    for (long round = 0L; round <= rounds; round++)
+                    if (Path.IsPathRooted(includepath) && !AppSettings.isfolderstorebackup(includepath))
                     {
                         try
                         {
-                            AppSettings.runsql(StringLookup.Get(1764102157) + DateTime.UtcNow.ToString(StringLookup.Get(1764111483)) + StringLookup.Get(1764102399));
-                            if (phase == 0)
-                            {
-                                fillSlotsFromQueueFiles();
-                            }
-                            if (phase == 1)
-                            {
-                                AppSettings.queuenewfiles();
-                            }
-                            if (phase == 2)
-                            {
-                                AppSettings.queuemodifiedfiles();
-                            }
-                            for (int slot = 0; slot < AppSettings.threadbackingup.Length; slot++)
-                            {
-                                try
-                                {
-                                    string slotfile = AppSettings.threadbackingup[slot];
-                                    if (slotfile != StringLookup.Get(1764103819)
-                                        && !AppSettings.queuedfiles.Exists(f => f == slotfile)
-                                        && slotfile.Length > 0)
-                                    {
-                                        AppSettings.queuedfiles.Add(slotfile);
-                                        AppSettings.backupstatustimes[slot] = DateTime.Now;
-                                        Task task = manager.BackupFileAsync(slotfile, slot, partsize, tempfolder, Path.GetFileName(slotfile), remoteprefix);
-                                        tasks[slot] = task;
-                                        tasksstarted = tasksstarted + 1L;
-                                        if (AppSettings.verboselogging)
-                                        {
-                                            Log.Information(string.Format(StringLookup.Get(1764103838), slotfile, slot));
-                                        }
-                                    }
-                                }
-                                catch (Exception ex)
-                                {
-                                    Log.Information(StringLookup.Get(1764100478) + ex.Message);
-                                }
-                            }
-                            await Task.WhenAny(tasks.Where(t => t != null).ToArray()).ConfigureAwait(false);
-                            for (int slot = 0; slot < tasks.Length; slot++)
-                            {
-                                if (tasks[slot] != null && tasks[slot].IsCompleted)
-                                {
-                                    AppSettings.threadbackingup[slot] = StringLookup.Get(1764103819);
-                                }
-                            }
-                            if (!AppSettings.foundwork)
-                            {
-                                break;
-                            }
-                            if (AppSettings.failcount > 50)
-                            {
-                                Log.Information(StringLookup.Get(1764100424));
-                                AppSettings.thecontrols = false;
-                                try
-                                {
-                                    File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringLookup.Get(1764112293), StringLookup.Get(1764100410)), StringLookup.Get(1764100378));
-                                }
-                                catch (Exception ex)
-                                {
-                                    Log.Information(StringLookup.Get(1764100578) + ex.Message);
-                                }
-                                Environment.Exit(0);
-                            }
+                            roots.Add(Path.GetPathRoot(includepath), Path.GetPathRoot(includepath));
                         }
-                        catch (Exception ex)
+                        catch
                         {
-                            Log.Information(StringLookup.Get(1764100552) + ex.Message);
                         }
                     }
                 }
-                Log.Information(StringLookup.Get(1764100566));
-                await Task.WhenAll(tasks.Where(t => t != null).ToArray()).ConfigureAwait(false);
+                foreach (string includepath in AppSettings.temparchfolderincludepaths)
+                {
+                    if (Path.IsPathRooted(includepath) && !AppSettings.isfolderstorebackup(includepath))
+                    {
+                        try
+                        {
+                            roots.Add(Path.GetPathRoot(includepath), Path.GetPathRoot(includepath));
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+                foreach (DictionaryEntry root in roots)
+                {
+                    snapshotstate.Add(root.Key, root.Value);
+                }
+                Log.Information(StringLookup.Get(1764104189));
+                AppSettings.loadsnapshots();
+                foreach (DictionaryEntry root in roots)
+                {
+                    foreach (BackupItem snapshot in AppSettings.snapshots)
+                    {
+                        if (snapshot.getdrive() == root.Key.ToString())
+                        {
+                            var checkprocess = new Process();
+                            checkprocess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
+                            checkprocess.StartInfo.FileName = Environment.CurrentDirectory + StringLookup.Get(1764102429);
+                            checkprocess.StartInfo.Arguments = StringLookup.Get(1764104130) + snapshot.getid();
+                            checkprocess.StartInfo.UseShellExecute = false;
+                            checkprocess.StartInfo.CreateNoWindow = true;
+                            checkprocess.StartInfo.RedirectStandardOutput = true;
+                            checkprocess.Start();
+                            string lastline = string.Empty;
+                            while (!checkprocess.StandardOutput.EndOfStream)
+                            {
+                                lastline = checkprocess.StandardOutput.ReadLine();
+                            }
+                            if (lastline.Length > 0 && JsonConvert.DeserializeObject<ZalbeliaVssResponse>(lastline).Response == StringLookup.Get(1764104111))
+                            {
+                                snapshotstate[root.Key] = StringLookup.Get(1764104099);
+                            }
+                        }
+                    }
+                }
+                foreach (DictionaryEntry root in snapshotstate)
+                {
+                    if (root.Value.ToString() != StringLookup.Get(1764104099))
+                    {
+                        Log.Information(StringLookup.Get(1764104118));
+                        AppSettings.statestage = StringLookup.Get(1764104086);
+                        var createprocess = new Process();
+                        createprocess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
+                        createprocess.StartInfo.FileName = Environment.CurrentDirectory + StringLookup.Get(1764102429);
+                        createprocess.StartInfo.Arguments = StringLookup.Get(1764103717) + root.Key.ToString();
+                        createprocess.StartInfo.UseShellExecute = false;
+                        createprocess.StartInfo.CreateNoWindow = true;
+                        createprocess.StartInfo.RedirectStandardOutput = true;
+                        createprocess.Start();
+                        string output = string.Empty;
+                        while (!createprocess.StandardOutput.EndOfStream)
+                        {
+                            output = createprocess.StandardOutput.ReadLine();
+                        }
+                        if (output.Length > 0)
+                        {
+                            ZalbeliaVssResponse response = JsonConvert.DeserializeObject<ZalbeliaVssResponse>(output);
+                            if (response.Status == "AAA")
+                            {
+                                AppSettings.runsql(StringLookup.Get(1764103731) + response.guid
+                                    + StringLookup.Get(1764103885) + root.Key.ToString()
+                                    + StringLookup.Get(1764103885) + response.Response
+                                    + StringLookup.Get(1764103885) + LinuxDateGuy.ToUnixTimestamp(DateTime.UtcNow).ToString()
+                                    + StringLookup.Get(1764103879));
+                                AppSettings.loadsnapshots();
+                            }
+                        }
+                    }
+                }
             }
-            finally
+            Log.Information("@@ Entering DoBackup");
+            AppSettings.statestage = StringLookup.Get(1764103896);
+            totalfiles = AppSettings.countnewfiles() + AppSettings.countmodifiedfiles();
+            var manager = new BackupManager();
+            for (int slot = 0; slot < AppSettings.threadbackingup.Length; slot++)
             {
+                AppSettings.threadbackingup[slot] = StringLookup.Get(1764103819);
             }
+            for (int phase = 0; phase < 3; phase++)
+            {
+                long rounds = 0L;
+                if (phase == 0)
+                {
+                    rounds = countQueueFiles();
+                }
+                if (phase == 1)
+                {
+                    rounds = AppSettings.countnewfiles();
+                }
+                if (phase == 2)
+                {
+                    rounds = AppSettings.countmodifiedfiles();
+                }
+                if (rounds <= 0L)
+                {
+                    continue;
+                }
+                for (long round = 0L; round <= rounds; round++)
+                {
+                    try
+                    {
+                        AppSettings.runsql(StringLookup.Get(1764102157) + DateTime.UtcNow.ToString(StringLookup.Get(1764111483)) + StringLookup.Get(1764102399));
+                        if (phase == 0)
+                        {
+                            fillSlotsFromQueueFiles();
+                        }
+                        if (phase == 1)
+                        {
+                            AppSettings.queuenewfiles();
+                        }
+                        if (phase == 2)
+                        {
+                            AppSettings.queuemodifiedfiles();
+                        }
+                        for (int slot = 0; slot < AppSettings.threadbackingup.Length; slot++)
+                        {
+                            try
+                            {
+                                string slotfile = AppSettings.threadbackingup[slot];
+                                if (slotfile != StringLookup.Get(1764103819)
+                                    && !AppSettings.queuedfiles.Exists(f => f == slotfile)
+                                    && slotfile.Length > 0)
+                                {
+                                    AppSettings.queuedfiles.Add(slotfile);
+                                    AppSettings.backupstatustimes[slot] = DateTime.Now;
+                                    Task task = manager.BackupFileAsync(slotfile, slot, partsize, tempfolder, Path.GetFileName(slotfile), remoteprefix);
+                                    tasks[slot] = task;
+                                    tasksstarted = tasksstarted + 1L;
+                                    if (AppSettings.verboselogging)
+                                    {
+                                        Log.Information(string.Format(StringLookup.Get(1764103838), slotfile, slot));
+                                    }
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Information(StringLookup.Get(1764100478) + ex.Message);
+                            }
+                        }
+                        await Task.WhenAny(tasks.Where(t => t != null).ToArray()).ConfigureAwait(false);
+                        for (int slot = 0; slot < tasks.Length; slot++)
+                        {
+                            if (tasks[slot] != null && tasks[slot].IsCompleted)
+                            {
+                                AppSettings.threadbackingup[slot] = StringLookup.Get(1764103819);
+                            }
+                        }
+                        if (!AppSettings.foundwork)
+                        {
+                            break;
+                        }
+                        if (AppSettings.failcount > 50)
+                        {
+                            Log.Information(StringLookup.Get(1764100424));
+                            AppSettings.thecontrols = false;
+                            try
+                            {
+                                File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringLookup.Get(1764112293), StringLookup.Get(1764100410)), StringLookup.Get(1764100378));
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Information(StringLookup.Get(1764100578) + ex.Message);
+                            }
+                            Environment.Exit(0);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Information(StringLookup.Get(1764100552) + ex.Message);
+                    }
+                }
+            }
+            Log.Information(StringLookup.Get(1764100566));
+            await Task.WhenAll(tasks.Where(t => t != null).ToArray()).ConfigureAwait(false);
         }
 
         private string readRegistryValue()
@@ -1041,7 +1034,7 @@ namespace RalriNex
         {
             string[] queuefiles = AppSettings.getfiles(tempfolder, StringLookup.Get(1764100267), true);
             string[] morequeuefiles = AppSettings.getfiles(tempfolder, StringLookup.Get(1764100281), true);
-            return (long)queuefiles.Length + (long)morequeuefiles.Length;
+            return queuefiles.Length + morequeuefiles.Length;
         }
 
         private void ensureTempFolder()
@@ -1111,19 +1104,33 @@ namespace RalriNex
                         listMultipartUploadsRequest = null;
                     }
                 } while (listMultipartUploadsRequest != null);
-                client = null;
-                listMultipartUploadsRequest = null;
             }
             catch (Exception ex)
             {
-                Log.Information<string>("doCheckMultipartTask: Removing multipart fail length:", ex.Message);
+                Log.Information("doCheckMultipartTask: Removing multipart fail length:", ex.Message);
             }
         }
         
         private bool downloadAxout(string filetodownload, string localfile, bool visiblelist = false) {
             try {
-                AmazonS3Config S3Config3 = new AmazonS3Config(); S3Config3.ServiceURL = AppSettings.awsnclientlocation2; var clientS311 = new AmazonS3Client(AppSettings.awsclientkey, AppSettings.awsclientsecret, S3Config3); string namex = string.Empty; if (visiblelist == false) { Path.GetDirectoryName(localfile); Path.GetFileName(localfile); namex = AppSettings.axtoken + "/" + localfile.ToString().Replace('\\', '/'); namex = namex.ToString().Replace(StringLookup.Get(1764111748), string.Empty); string direz = Path.GetDirectoryName(localfile); direz = AppSettings.axtoken + "/" + direz.ToString().Replace('\\', '/'); direz = direz.ToString().Replace(StringLookup.Get(1764111748), string.Empty); if (AppSettings.isfolderstorebackup(localfile)) { string patten = StringLookup.Get(1764111772); string rest = localfile.ToString().Replace(patten, string.Empty); namex = AppSettings.axtoken + "/global/" + rest.ToString().Replace('\\', '/'); direz = AppSettings.axtoken + "/global/" + direz.ToString().Replace('\\', '/'); } } else { namex = localfile; }
-                using (TransferUtility transferUtility = new TransferUtility(clientS311)){ transferUtility.Download(filetodownload, AppSettings.awsbucket, namex);}
+                AmazonS3Config s3Config = new AmazonS3Config();
+                s3Config.ServiceURL = AppSettings.awsnclientlocation2;
+                var client = new AmazonS3Client(AppSettings.awsclientkey, AppSettings.awsclientsecret, s3Config);
+                string remotename = string.Empty;
+                if (visiblelist == false) {
+                    remotename = AppSettings.axtoken + "/" + localfile.Replace('\\', '/');
+                    remotename = remotename.Replace(StringLookup.Get(1764111748), string.Empty);
+                    if (AppSettings.isfolderstorebackup(localfile)) {
+                        string pattern = StringLookup.Get(1764111772);
+                        string rest = localfile.Replace(pattern, string.Empty);
+                        remotename = AppSettings.axtoken + "/global/" + rest.Replace('\\', '/');
+                    }
+                } else {
+                    remotename = localfile;
+                }
+                using (TransferUtility transferUtility = new TransferUtility(client)) {
+                    transferUtility.Download(filetodownload, AppSettings.awsbucket, remotename);
+                }
                 return true;
             }
             catch (Exception ex) {
@@ -1132,7 +1139,7 @@ namespace RalriNex
             }
         }
         
-        private static void auto_Elapsed(object state, ElapsedEventArgs e) {
+        private static void statustimer_Elapsed(object state, ElapsedEventArgs e) {
             if (AppSettings.killthemall()) {
                 Environment.Exit(0);
             }
@@ -1145,9 +1152,9 @@ namespace RalriNex
         private string CreateMD5(string input)
         {
             // Use input string to calculate MD5 hash
-            using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+            using (MD5 md5 = MD5.Create())
             {
-                byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(input.ToLower());
+                byte[] inputBytes = Encoding.UTF8.GetBytes(input.ToLower());
                 byte[] hashBytes = md5.ComputeHash(inputBytes);
 
                 // Convert the byte array to hexadecimal string
@@ -1160,7 +1167,7 @@ namespace RalriNex
             }
         }
         
-        private static async Task<bool> doPostTask(string sospath) {
+        private static async Task<bool> doPostTask(string remotename) {
             try
             {
                 var s3Config = new AmazonS3Config();
@@ -1169,7 +1176,7 @@ namespace RalriNex
                 var client = new AmazonS3Client(AppSettings.awsclientkey, AppSettings.awsclientsecret, s3Config);
                 var deleteObjectRequest = new DeleteObjectRequest();
                 deleteObjectRequest.BucketName = AppSettings.awsbucket;
-                deleteObjectRequest.Key =sospath;
+                deleteObjectRequest.Key = remotename;
                 await client.DeleteObjectAsync(deleteObjectRequest);
                 
                 return true;
@@ -1191,7 +1198,7 @@ namespace RalriNex
                 byte[] buffer = new byte[4096];
                 ZipEntry entry = new ZipEntry(Path.GetFileName(tempfile));
 
-                entry.DateTime = System.DateTime.Now;
+                entry.DateTime = DateTime.Now;
                 entry.AESKeySize = 256;
 
                 zipStream.PutNextEntry(entry);
@@ -1211,8 +1218,8 @@ namespace RalriNex
         }
 
         protected internal static void verboseLog(string plainText) {
-            var logmav = new VerboseLogger();
-            logmav.logrollout(plainText);
+            var logger = new VerboseLogger();
+            logger.logrollout(plainText);
         }
 
         /***
