@@ -17,9 +17,9 @@ namespace Backup_Updater
         /// All three databases and the log live in the same folder under CommonApplicationData,
         /// which is shared by all users.
         /// </summary>
-        private static string SettingsDB = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "settings.db";
-        private static string FilesDB = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "files.db";
-        private static string WatchlistDB = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "watchlist.db";
+        private static string SettingsDB = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "settings.db";
+        private static string FilesDB = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "files.db";
+        private static string WatchlistDB = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "watchlist.db";
         /// <summary>
         /// Set when a table update fails; the steps then leave the version as it is.
         /// </summary>
@@ -33,12 +33,12 @@ namespace Backup_Updater
         {
             try
             {
-                string patha = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+                string codebasefolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
                 // CodeBase is a file URI, so the folder name still carries the scheme prefix;
                 // dropping everything up to the first separator leaves a plain path for the
                 // working directory.
-                System.Environment.CurrentDirectory = patha.Substring(patha.IndexOf(Path.DirectorySeparatorChar) + 1);
-                string logfile = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "log.txt";
+                Environment.CurrentDirectory = codebasefolder.Substring(codebasefolder.IndexOf(Path.DirectorySeparatorChar) + 1);
+                string logfile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar + "log.txt";
                 // The logger's minimum level is Information, so only Information and above reach
                 // the file. The file rolls daily or at 1073741824 bytes (1 GiB), and at most 20
                 // files are kept.
@@ -70,8 +70,8 @@ namespace Backup_Updater
                 column.Add("hashversion");
                 // Only the row with ID 1 is read. If that row is missing, the loop body never runs
                 // and nothing is changed.
-                RecordSetDetail rc1 = await GetDataSettingsDBAsync("SELECT hashversion from mysettings WHERE ID = 1", column);
-                foreach (RecordSetDetail rsd in rc1.records)
+                RecordSetDetail versiondetail = await GetDataSettingsDBAsync("SELECT hashversion from mysettings WHERE ID = 1", column);
+                foreach (RecordSetDetail rsd in versiondetail.records)
                 {
 
                     if (rsd.Column == "hashversion")
@@ -127,7 +127,7 @@ namespace Backup_Updater
 
                         //Update to hashversion 5
                         if (Convert.ToInt32(rsd.Data) <= 4)
-                            {
+                        {
                             textBox1.Text = textBox1.Text + "Performing table updates. Please wait..." + Environment.NewLine;
                             textBox1.Text = textBox1.Text + "DO NOT close this window. This process can take up to 3 minutes" + Environment.NewLine;
                             Serilog.Log.Information("Database version is atleast 4");

@@ -55,9 +55,9 @@ namespace RendaNia
 
             if (File.Exists(db) == false)
             {
-                SQLiteConnection x = new SQLiteConnection("Data Source=" + db + ";busy_timeout = 60000;");
-                x.Open();
-                using (SQLiteCommand cmd = x.CreateCommand())
+                SQLiteConnection connection = new SQLiteConnection("Data Source=" + db + ";busy_timeout = 60000;");
+                connection.Open();
+                using (SQLiteCommand cmd = connection.CreateCommand())
                 {
                     cmd.CommandText = "CREATE TABLE IF NOT EXISTS files (\"fname\" TEXT, \"btime\" INTEGER DEFAULT (0)," +
                                   "\"backedup\" INTEGER DEFAULT (0)," +
@@ -71,7 +71,7 @@ namespace RendaNia
                     cmd.CommandText = "CREATE UNIQUE INDEX \"filesindx\" on files (fname ASC)";
                     cmd.ExecuteNonQuery();
                 }
-                x.Close();
+                connection.Close();
                 try
                 {
                     AddFileSecurity(db, @"BUILTIN\Administrators", FileSystemRights.FullControl, AccessControlType.Allow);
@@ -135,7 +135,7 @@ namespace RendaNia
                             {
                                 includefiles.Add(myReader["includefile"].ToString());
                             }
-                            catch { };
+                            catch { }
 
                         }
                         myReader.Close();
@@ -145,7 +145,7 @@ namespace RendaNia
                 }
 
             }
-            catch (Exception ex) { Log.Information("Error reading the included files: " + ex.Message); };
+            catch (Exception ex) { Log.Information("Error reading the included files: " + ex.Message); }
 
 
         }

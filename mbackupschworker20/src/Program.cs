@@ -35,7 +35,7 @@ namespace mbackupschworker20
         {
             // Start the logging to a log file
             string pathfile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "melverex20") + Path.DirectorySeparatorChar.ToString() + "log.txt";
-            Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Information().WriteTo.File(pathfile, Serilog.Events.LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", rollOnFileSizeLimit: false, encoding: null, shared: false, flushToDiskInterval: null, rollingInterval: Serilog.RollingInterval.Day, fileSizeLimitBytes: (1073741824), retainedFileCountLimit: 20).CreateLogger();                                    
+            Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Information().WriteTo.File(pathfile, Serilog.Events.LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", rollOnFileSizeLimit: false, encoding: null, shared: false, flushToDiskInterval: null, rollingInterval: Serilog.RollingInterval.Day, fileSizeLimitBytes: 1073741824, retainedFileCountLimit: 20).CreateLogger();                                    
             Serilog.Log.Information("Worker Launched");
 
             // iHandle
@@ -44,7 +44,7 @@ namespace mbackupschworker20
             // Program Arguments
             if (args.Length > 0 && args[0] == "-hide")
             {
-                ShowWindow(consoleHandle, 0);
+                ShowWindow(consoleHandle, SW_HIDE);
             }
 
             // Remove the kill file if it exists.
